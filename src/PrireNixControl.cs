@@ -310,7 +310,8 @@ namespace PrireNix
             Encoding ASCII = System.Text.Encoding.ASCII;
 
             // Letters, digits and -_.!~*'() are kept. Every other char is written as % plus its
-            // char code in hex, for example a space (0x20) becomes "%20".
+            // char code in at least two hex digits, for example a space (0x20) becomes "%20" and a
+            // tab (0x9) "%09".
             foreach ( char symbol in value )
             {
                 if ( AlphaNumeric.Contains( symbol ) || Unreserved.Contains( symbol ) )
@@ -319,7 +320,7 @@ namespace PrireNix
                 }
                 else
                 {
-                    result.AppendFormat( "%{0:X}", (int)symbol );
+                    result.AppendFormat( "%{0:X2}", (int)symbol );
                 }
             }
 
