@@ -174,7 +174,8 @@ namespace PrireNix
         public void Start()
         {
             // FlashVars are assigned before Movie so the movie is loaded with them already in
-            // place.
+            // place. The movie gets 10 s from here to send its first keepalive.
+            _lastKeepAlive = DateTime.Now;
             _flashObject.FlashVars = GetFlashVars();
 
             _flashObject.Movie = Path.Combine( AppPath, "prirenix.swf" );

@@ -132,6 +132,12 @@ namespace PrireNix.Tests
                 Assert.Equal( 1, Volatile.Read( ref crashes ) );
                 Assert.NotSame( player, restarted );
                 Assert.Equal( Path.Combine( control.AppPath, "prirenix.swf" ), restarted.Movie );
+
+                // The restarted movie gets its own 10 s, so the check 5 s on leaves it be.
+                Pump( () => Volatile.Read( ref crashes ) > 1, 6 );
+
+                Assert.Equal( 1, Volatile.Read( ref crashes ) );
+                Assert.Same( restarted, control.Controls[0] );
             }
         }
 
