@@ -310,18 +310,18 @@ namespace PrireNix
             StringBuilder result = new StringBuilder();
             Encoding ASCII = System.Text.Encoding.ASCII;
 
-            // Letters, digits and -_.!~*'() are kept. Every other char is written as % plus its
-            // char code in at least two hex digits, for example a space (0x20) becomes "%20" and a
-            // tab (0x9) "%09".
-            foreach ( char symbol in value )
+            // Letters, digits and -_.!~*'() are kept. Every other byte of the value's UTF-8 form
+            // is written as % plus two hex digits, for example a space (0x20) becomes "%20", a tab
+            // (0x9) "%09" and an e with acute accent (U+00E9) "%C3%A9".
+            foreach ( byte symbol in Encoding.UTF8.GetBytes( value ) )
             {
-                if ( AlphaNumeric.Contains( symbol ) || Unreserved.Contains( symbol ) )
+                if ( AlphaNumeric.Contains( (char)symbol ) || Unreserved.Contains( (char)symbol ) )
                 {
-                    result.Append( symbol );
+                    result.Append( (char)symbol );
                 }
                 else
                 {
-                    result.AppendFormat( "%{0:X2}", (int)symbol );
+                    result.AppendFormat( "%{0:X2}", symbol );
                 }
             }
 

@@ -20,13 +20,13 @@ namespace PrireNix.Tests
         {
             using ( PrireNixControl control = new PrireNixControl() )
             {
-                control.FlashVars = new Dictionary<string, string>() { { "a", "1" }, { "b", "x y\t" } };
+                control.FlashVars = new Dictionary<string, string>() { { "a", "1" }, { "b", "x y\t\u00e9" } };
                 control.AppPath = Path.Combine( Path.GetTempPath(), "prirenix-tests" );
 
                 control.Start();
 
                 AxShockwaveFlash player = (AxShockwaveFlash)control.Controls[0];
-                Assert.Equal( "a=1&b=x%20y%09", player.FlashVars );
+                Assert.Equal( "a=1&b=x%20y%09%C3%A9", player.FlashVars );
                 Assert.Equal( Path.Combine( control.AppPath, "prirenix.swf" ), player.Movie );
             }
         }
