@@ -17,6 +17,10 @@ namespace PrireNix
             {
                 components.Dispose();
             }
+            if ( disposing )
+            {
+                _checkTimer.Dispose();
+            }
             base.Dispose( disposing );
         }
 
