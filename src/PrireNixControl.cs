@@ -308,7 +308,6 @@ namespace PrireNix
             const string Unreserved = "-_.!~*'()";
 
             StringBuilder result = new StringBuilder();
-            Encoding ASCII = System.Text.Encoding.ASCII;
 
             // Letters, digits and -_.!~*'() are kept. Every other byte of the value's UTF-8 form
             // is written as % plus two hex digits, for example a space (0x20) becomes "%20", a tab
