@@ -27,7 +27,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler newHandler = (EventHandler)Delegate.Combine( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _restartHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _restartHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
@@ -39,7 +39,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler newHandler = (EventHandler)Delegate.Remove( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _restartHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _restartHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
@@ -58,7 +58,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler<TraceEventArgs> newHandler = (EventHandler<TraceEventArgs>)Delegate.Combine( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _traceHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _traceHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
@@ -73,7 +73,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler<TraceEventArgs> newHandler = (EventHandler<TraceEventArgs>)Delegate.Remove( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _traceHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _traceHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
@@ -92,7 +92,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler newHandler = (EventHandler)Delegate.Combine( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _crashedHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _crashedHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
@@ -107,7 +107,7 @@ namespace PrireNix
                 {
                     oldHandler = origHandler;
                     EventHandler newHandler = (EventHandler)Delegate.Remove( oldHandler, value );
-                    origHandler = System.Threading.Interlocked.CompareExchange( ref _crashedHandler, newHandler, oldHandler );
+                    origHandler = Interlocked.CompareExchange( ref _crashedHandler, newHandler, oldHandler );
                 }
                 while ( origHandler != oldHandler );
             }
